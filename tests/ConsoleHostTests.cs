@@ -3,10 +3,35 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Web;
 using Xunit;
 
 namespace Simpler.Host.Tests
 {
+  // The handler of the tests' application: its web.config maps *.aspx here and its bin folder holds
+  // this assembly.
+  public class ApplicationHandler : IHttpHandler
+  {
+    public bool IsReusable
+    {
+      get { return true; }
+    }
+
+    public void ProcessRequest(HttpContext context)
+    {
+      if(context.Request.FilePath == "/redirect.aspx")
+        context.Response.Redirect("/other.aspx");
+      else if(context.Request.FilePath == "/fail.aspx")
+        throw new InvalidOperationException("The report failed.", new ArgumentException("The date is missing."));
+      else
+      {
+        foreach(string name in context.Request.Cookies.AllKeys)
+          context.Response.Write(name + "=" + context.Request.Cookies[name].Value + "\n");
+        context.Response.Write("user=" + context.User.Identity.Name);
+      }
+    }
+  }
+
   // Each test runs ss.exe as a user would, in an application folder of its own.
   public class ConsoleHostTests
   {
@@ -17,7 +42,12 @@ namespace Simpler.Host.Tests
     public ConsoleHostTests()
     {
       Directory.CreateDirectory(In("out"));
+      Directory.CreateDirectory(In("bin"));
       Directory.CreateDirectory(In("data"));
+      File.Copy(typeof(ConsoleHostTests).Assembly.Location, In("bin/ss.Tests.dll"));
+      File.WriteAllText(In("web.config"), "<configuration><system.web><httpHandlers>" +
+        "<add verb='*' path='*.aspx' type='Simpler.Host.Tests.ApplicationHandler, ss.Tests'/>" +
+        "<add verb='GET' path='missing.ashx' type='Simpler.Host.Tests.Missing, ss.Tests'/></httpHandlers></system.web></configuration>");
     }
 
     private string Run(params string[] args)
@@ -29,6 +59,7 @@ namespace Simpler.Host.Tests
         RedirectStandardOutput = true
       };
       start.EnvironmentVariables["MONO_IOMAP"] = "all";
+      start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + In("log");
       using(Process process = Process.Start(start))
       {
         return process.StandardOutput.ReadToEnd();
@@ -70,6 +101,43 @@ namespace Simpler.Host.Tests
     public void AMissingFileIsNotFound()
     {
       Assert.Contains("Request failed. Status code = 404.", Run("/none.xml"));
+    }
+
+    [Fact]
+    public void TheHandlerGetsCookiesAndUser()
+    {
+      Assert.Contains("Request succeeded.", Run("/echo.aspx", "out", "a=1&b=2"));
+      Assert.Equal("a=1\nb=2\nuser=" + Environment.UserName, File.ReadAllText(In("out/echo.aspx")));
+      Run("/echo.aspx", "nul", "a=1");
+      Assert.Single(Directory.GetFiles(In("out")));
+    }
+
+    [Fact]
+    public void ARedirectIsReported()
+    {
+      Assert.Contains("Request redirected to /other.aspx.", Run("/redirect.aspx"));
+    }
+
+    [Fact]
+    public void AHandlerExceptionIsReportedAndLogged()
+    {
+      string output = Run("/fail.aspx", "out");
+      string report = "The system cannot process this request due to an error in the handler.\n  Messages:\n" +
+        "    The report failed.\n    The date is missing.\n  Details:\n    Url: /fail.aspx\n";
+      Assert.Contains("Request failed. Internal Server Error", output);
+      Assert.Contains(report, output);
+      Assert.Contains("Handler: Simpler.Host.Tests.ApplicationHandler, ss.Tests\n", output);
+      Assert.Contains(report, File.ReadAllText(Directory.GetFiles(In("log"), "*.log", SearchOption.AllDirectories).Single()));
+      Assert.Empty(Directory.GetFiles(In("out")));
+    }
+
+    [Fact]
+    public void AHandlerTypeThatIsNotThereStopsTheRequest()
+    {
+      string output = Run("/missing.ashx", "out");
+      Assert.Contains("cannot process this request due to an application that cannot be loaded.", output);
+      Assert.DoesNotContain("Request failed", output);
+      Assert.Empty(Directory.GetFiles(In("out")));
     }
   }
 }
