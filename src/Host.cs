@@ -4,6 +4,7 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Reflection;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml;
 
@@ -99,6 +100,12 @@ namespace Simpler.Host
         context.Response.StatusCode = 200;
         context.Response.ContentType = MimeMapping.GetMimeMapping(filePath);
         context.Response.BinaryWrite(File.ReadAllBytes(filePath));
+        if(context.Response.ContentType == "text/html")
+        {
+          List<string> urls = __RelatedResourceUrls(File.ReadAllText(filePath), path);
+          if(urls.Count > 0)
+            context.Items["RelatedResourceUrls"] = urls;
+        }
       }
       else
         context.Response.StatusCode = 404;
@@ -157,6 +164,26 @@ namespace Simpler.Host
         return handler;
       }
       return null;
+    }
+
+    /// <summary>
+    /// Gives the local URLs that the page's src and href attributes name, resolved against its path.
+    /// A URL with a scheme, or one starting with "//" or "#", is left out.
+    /// </summary>
+    private static List<string> __RelatedResourceUrls(string page, string path)
+    {
+      List<string> urls = new List<string>();
+      Uri pageUri = new Uri(new Uri("http://localhost"), path);
+      foreach(Match match in Regex.Matches(page, @"\b(?:src|href)\s*=\s*[""']?([^""'\s>]+)", RegexOptions.IgnoreCase))
+      {
+        string url = match.Groups[1].Value;
+        if(Regex.IsMatch(url, "^([a-zA-Z][a-zA-Z0-9+.-]*:|//|#)"))
+          continue;
+        url = new Uri(pageUri, url).PathAndQuery;
+        if(!urls.Contains(url))
+          urls.Add(url);
+      }
+      return urls;
     }
 
     /// <summary>

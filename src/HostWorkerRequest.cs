@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Mime;
+using System.Text;
 using System.Web;
 
 namespace Simpler.Host
@@ -33,6 +34,11 @@ namespace Simpler.Host
 
     public MemoryStream ResponseStream { get; private set; }
 
+    /// <summary>
+    /// Replaces the HTML response with a MIME multipart/related archive of it and the resources that
+    /// urls name, fetched once each (bundled holds those already in it). A resource that can't be
+    /// had is reported through handleException and left out.
+    /// </summary>
     public void ConvertToMhtml(
       IEnumerable<string> urls, 
       string virtualPath, 
@@ -40,7 +46,39 @@ namespace Simpler.Host
       Dictionary<string, string> bundled, 
       Host.HandleException handleException)
     {
-      throw new NotImplementedException();
+      string boundary = "----=_NextPart_" + Guid.NewGuid().ToString("N");
+      StringBuilder archive = new StringBuilder("MIME-Version: 1.0\r\n");
+      ContentType archiveType = new ContentType("multipart/related; type=\"text/html\"; boundary=\"" + boundary + "\"");
+      archive.Append("Content-Type: " + archiveType + "\r\n");
+      __AppendPart(archive, boundary, _url, ContentType, ResponseStream);
+      bundled[_url] = _url;
+      foreach(string url in urls)
+      {
+        if(bundled.ContainsKey(url))
+          continue;
+        bundled[url] = url;
+        HostWorkerRequest workerRequest = new HostWorkerRequest(url, _cookies);
+        HttpContext context = new HttpContext(workerRequest);
+        if(!Host.ProcessRequest(virtualPath, physicalPath, context, handleException, null, 0))
+          continue;
+        if(workerRequest.StatusCode != 200 || context.Error != null)
+        {
+          Exception exception = new Exception("The related resource " + url + " answered " + workerRequest.StatusCode + ".", context.Error);
+          exception.Data["Reason"] = "a missing related resource";
+          handleException(exception);
+          continue;
+        }
+        __AppendPart(archive, boundary, url, workerRequest.ContentType, workerRequest.ResponseStream);
+      }
+      archive.Append("\r\n--" + boundary + "--\r\n");
+      ResponseStream = new MemoryStream(Encoding.ASCII.GetBytes(archive.ToString()));
+      ContentType = archiveType;
+    }
+
+    private static void __AppendPart(StringBuilder archive, string boundary, string url, ContentType contentType, MemoryStream body)
+    {
+      archive.Append("\r\n--" + boundary + "\r\nContent-Type: " + contentType + "\r\nContent-Transfer-Encoding: base64\r\nContent-Location: " + url + "\r\n\r\n");
+      archive.Append(Convert.ToBase64String(body != null ? body.ToArray() : new byte[0], Base64FormattingOptions.InsertLineBreaks) + "\r\n");
     }
 
     public override string GetUriPath()

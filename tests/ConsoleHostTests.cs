@@ -139,5 +139,36 @@ namespace Simpler.Host.Tests
       Assert.DoesNotContain("Request failed", output);
       Assert.Empty(Directory.GetFiles(In("out")));
     }
+
+    [Fact]
+    public void HtmlIsSavedWithItsResourcesAsOneArchive()
+    {
+      byte[] image = { 137, 80, 78, 71, 0, 255 };
+      File.WriteAllBytes(In("logo.png"), image);
+      File.WriteAllText(In("style.css"), "p{}");
+      File.WriteAllText(In("index.html"), "<link rel='stylesheet' href='/style.css'><img src=\"logo.png\"><img src=logo.png>");
+      Run("/index.html", "out");
+      string archive = File.ReadAllText(In("out/index.mhtml"));
+      Assert.Equal(3, archive.Split(new[] { "Content-Location: " }, 0).Length - 1);
+      string part = archive.Substring(archive.IndexOf("Content-Location: /logo.png\r\n\r\n") + 31);
+      Assert.Equal(image, Convert.FromBase64String(part.Substring(0, part.IndexOf("--"))));
+    }
+
+    [Fact]
+    public void AMissingResourceIsReportedAndLeftOut()
+    {
+      File.WriteAllText(In("style.css"), "p{}");
+      File.WriteAllText(In("index.html"), "<link href='style.css'><img src='logo.png'>");
+      Assert.Contains("The related resource /logo.png answered 404.", Run("/index.html", "out"));
+      Assert.Matches("Content-Location: /index.html\r\n(.|\n)*Content-Location: /style.css\r\n(.|\n)*--\r\n$", File.ReadAllText(In("out/index.mhtml")));
+    }
+
+    [Fact]
+    public void HtmlWithoutResourcesIsSavedAsItIs()
+    {
+      File.WriteAllText(In("plain.html"), "<a href='#top'>t</a>");
+      Run("/plain.html", "out");
+      Assert.Equal("<a href='#top'>t</a>", File.ReadAllText(In("out/plain.html")));
+    }
   }
 }
