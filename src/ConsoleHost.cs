@@ -260,12 +260,14 @@ namespace Simpler.Host.Console
             }
           }
         }
-
-        Host.Dispose();
       }
       catch(Exception exception)
       {
         __HandleException(exception);
+      }
+      finally
+      {
+        Host.Dispose();
       }
     }
 

@@ -10,7 +10,7 @@ namespace Simpler.Host.Tests
 {
   // The handler of the tests' application: its web.config maps *.aspx here and its bin folder holds
   // this assembly.
-  public class ApplicationHandler : IHttpHandler
+  public class ApplicationHandler : IHttpHandler, IDisposable
   {
     public bool IsReusable
     {
@@ -29,6 +29,11 @@ namespace Simpler.Host.Tests
           context.Response.Write(name + "=" + context.Request.Cookies[name].Value + "\n");
         context.Response.Write("user=" + context.User.Identity.Name);
       }
+    }
+
+    public void Dispose()
+    {
+      Console.Write("Disposed.");
     }
   }
 
@@ -110,6 +115,7 @@ namespace Simpler.Host.Tests
       Assert.Equal("a=1\nb=2\nuser=" + Environment.UserName, File.ReadAllText(In("out/echo.aspx")));
       Run("/echo.aspx", "nul", "a=1");
       Assert.Single(Directory.GetFiles(In("out")));
+      Assert.Contains("Disposed.", Run("/echo.aspx", "none"));
     }
 
     [Fact]
